@@ -156,17 +156,17 @@ class Updater
 
     static bool Within(string baseDir, string rel)
     {
-        string root = Path.GetFullPath(baseDir).TrimEnd('\\') + "\\";
-        string full = Path.GetFullPath(Path.Combine(baseDir, rel.Replace('/', '\\')));
+        string root = Path.GetFullPath(baseDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        string full = Path.GetFullPath(Path.Combine(baseDir, rel.Replace('/', Path.DirectorySeparatorChar)));
         return full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
     }
 
     static string Ticks(string f) { return File.GetLastWriteTimeUtc(f).Ticks.ToString(); }
-    string Local(string rel) { return Path.Combine(Dir, rel.Replace('/', '\\')); }
+    string Local(string rel) { return Path.Combine(Dir, rel.Replace('/', Path.DirectorySeparatorChar)); }
 
     public bool GameRunning()
     {
-        string dir = Path.GetFullPath(Dir).TrimEnd('\\') + "\\";
+        string dir = Path.GetFullPath(Dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         foreach (var p in Process.GetProcessesByName("WonderbaneNext"))
         {
             try { if (p.MainModule.FileName.StartsWith(dir, StringComparison.OrdinalIgnoreCase)) return true; }
@@ -191,7 +191,7 @@ class Updater
         var lat = (Dictionary<string, object>)js.DeserializeObject(Encoding.UTF8.GetString(Get("latest.json", 4)));
         var man = (Dictionary<string, object>)js.DeserializeObject(Encoding.UTF8.GetString(Get((string)lat["manifest"], 4)));
         Build = (string)man["build"];
-        LaunchExe = Path.Combine(Dir, ((string)man["launch"]).Replace('/', '\\'));
+        LaunchExe = Path.Combine(Dir, ((string)man["launch"]).Replace('/', Path.DirectorySeparatorChar));
         var cd = (Dictionary<string, object>)man["cdc"];
         ContentChunker.Init(Convert.ToInt32(cd["min"]), Convert.ToInt32(cd["max"]), Convert.ToInt32(cd["bits"]), Convert.ToUInt64(cd["seed"]));
         var files = new List<MFile>();
@@ -246,8 +246,8 @@ class Updater
         var seedFiles = new List<string>();
         foreach (var f in need)
         {
-            if (seedDir != null && File.Exists(Path.Combine(seedDir, f.Path.Replace('/', '\\'))))
-                seedFiles.Add(Path.Combine(seedDir, f.Path.Replace('/', '\\')));
+            if (seedDir != null && File.Exists(Path.Combine(seedDir, f.Path.Replace('/', Path.DirectorySeparatorChar))))
+                seedFiles.Add(Path.Combine(seedDir, f.Path.Replace('/', Path.DirectorySeparatorChar)));
         }
         // scanning game files is reported as its own phase
         long scanTotal = check.Sum(f => f.Size) + seedFiles.Sum(p => new FileInfo(p).Length);
@@ -267,7 +267,7 @@ class Updater
             {
                 need.Add(f);
                 AddSources(lp, bl);
-                string alt = seedDir == null ? null : Path.Combine(seedDir, f.Path.Replace('/', '\\'));
+                string alt = seedDir == null ? null : Path.Combine(seedDir, f.Path.Replace('/', Path.DirectorySeparatorChar));
                 if (alt != null && File.Exists(alt)) { scanTotal += new FileInfo(alt).Length; seedFiles.Add(alt); }
             }
         }
@@ -368,7 +368,7 @@ class Updater
             {
             foreach (var f in need)
             {
-                var outp = Path.Combine(staging, f.Path.Replace('/', '\\'));
+                var outp = Path.Combine(staging, f.Path.Replace('/', Path.DirectorySeparatorChar));
                 Directory.CreateDirectory(Path.GetDirectoryName(outp));
                 using (var of = new FileStream(outp, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20))
                 using (var sha = SHA256.Create())
@@ -439,7 +439,7 @@ class Updater
             foreach (var f in need)
             {
                 var lp = Local(f.Path);
-                var sp = Path.Combine(staging, f.Path.Replace('/', '\\'));
+                var sp = Path.Combine(staging, f.Path.Replace('/', Path.DirectorySeparatorChar));
                 Directory.CreateDirectory(Path.GetDirectoryName(lp));
                 if (File.Exists(lp)) { File.SetAttributes(lp, FileAttributes.Normal); File.Delete(lp); }
                 File.Move(sp, lp);

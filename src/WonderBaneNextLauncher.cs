@@ -63,7 +63,7 @@ static class Invite {
   // An invitation launcher carries its config appended to the end of the exe: the marker,
   // followed by name=value lines.
   static string Marker { get { return "WBNEXT-INVITE-CFG:"; } }
-  public static string ExePath { get { return System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName; } }
+  public static string ExePath { get { return System.Reflection.Assembly.GetEntryAssembly().Location; } }
   public static string InstallDir { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WonderBaneNext"); } }
   // name=value pairs; '#' and ';' comments, blank lines and lines without '=' ignored,
   // case-insensitive keys (values stay case-as-written).
