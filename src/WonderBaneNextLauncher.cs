@@ -13,6 +13,7 @@ using System.Net;
 using System.Threading;
 using System.Diagnostics;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Collections.Generic;
 using System.Windows.Forms;
 
@@ -194,7 +195,7 @@ static class Program {
       try {
         string dest = Invite.Install(www, exeLen);
         // Each argument is quoted again, and setup exits without waiting for the copy.
-        Process.Start(new ProcessStartInfo(dest, string.Join(" ", args.Select(a => "\"" + a + "\"")))
+        Process.Start(new ProcessStartInfo(dest, string.Join(" ", args.Select(a => "\"" + Regex.Replace(Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"")))
           { WorkingDirectory = Path.GetDirectoryName(dest), UseShellExecute = false });
         return 0;
       } catch (Exception ex) {
@@ -228,7 +229,7 @@ static class Program {
       Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.Normal;
       // A launch exe declared by the updated game replaces the default game exe.
       string runExe = UpdateClient.LaunchExe ?? GameExePath;
-      Process.Start(new ProcessStartInfo(runExe, string.Join(" ", passArgs.Select(a => "\"" + a + "\"")))
+      Process.Start(new ProcessStartInfo(runExe, string.Join(" ", passArgs.Select(a => "\"" + Regex.Replace(Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"")))
         { WorkingDirectory = UpdateClient.Dir, UseShellExecute = false });
       return 0;
     };
