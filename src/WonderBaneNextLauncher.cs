@@ -156,6 +156,9 @@ static class Invite {
   }
 }
 static class Program {
+  // Quotes one argument by Windows rules: a quote is escaped, and backslashes before a quote or
+  // the closing quote are doubled.
+  static string Quote(string a) { return "\"" + Regex.Replace(Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\""; }
   [STAThread]
   static int Main(string[] args) {
     // Changing priority can fail; the launcher goes on at the default.
@@ -195,7 +198,7 @@ static class Program {
       try {
         string dest = Invite.Install(www, exeLen);
         // Each argument is quoted again, and setup exits without waiting for the copy.
-        Process.Start(new ProcessStartInfo(dest, string.Join(" ", args.Select(a => "\"" + Regex.Replace(Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"")))
+        Process.Start(new ProcessStartInfo(dest, string.Join(" ", args.Select(Quote)))
           { WorkingDirectory = Path.GetDirectoryName(dest), UseShellExecute = false });
         return 0;
       } catch (Exception ex) {
@@ -229,7 +232,7 @@ static class Program {
       Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.Normal;
       // A launch exe declared by the updated game replaces the default game exe.
       string runExe = UpdateClient.LaunchExe ?? GameExePath;
-      Process.Start(new ProcessStartInfo(runExe, string.Join(" ", passArgs.Select(a => "\"" + Regex.Replace(Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"")))
+      Process.Start(new ProcessStartInfo(runExe, string.Join(" ", passArgs.Select(Quote)))
         { WorkingDirectory = UpdateClient.Dir, UseShellExecute = false });
       return 0;
     };
