@@ -173,16 +173,16 @@ static class Program {
     bool updateOnly = args.Contains("--update-only");
     UpdateClient.Headless = args.Contains("--headless");
     // An invitation launcher carries its config stamped on the exe itself.
-    Dictionary<string, string> www = null; int exeLen = 0;
+    Dictionary<string, string> cfg = null; int exeLen = 0;
     // An unreadable exe counts as having no stamp.
-    try { www = Invite.Embedded(out exeLen); } catch {}
-    if (www != null) {                                   // ---- invitation mode ----
+    try { cfg = Invite.Embedded(out exeLen); } catch {}
+    if (cfg != null) {                                   // ---- invitation mode ----
       if (!UpdateClient.Headless) {
         Application.EnableVisualStyles();
-        string name = www.ContainsKey("name") ? " for " + www["name"] : "";
+        string name = cfg.ContainsKey("name") ? " for " + cfg["name"] : "";
         // TrimEnd drops every trailing '/', then adds one: "host/a//" becomes "host/a/". A missing
         // or empty url falls back to the Updater's default.
-        string inviteUrl = (www.ContainsKey("url") && www["url"].Length > 0) ? www["url"].TrimEnd('/') + "/" : UpdateClient.Url;
+        string inviteUrl = (cfg.ContainsKey("url") && cfg["url"].Length > 0) ? cfg["url"].TrimEnd('/') + "/" : UpdateClient.Url;
         long gameBytes;
         // The server is reached before the player is asked; on failure the error is reported,
         // tagged as a setup build, and setup exits with 1.
@@ -196,7 +196,7 @@ static class Program {
             "Emnion™ setup", MessageBoxButtons.OKCancel, MessageBoxIcon.Information) != DialogResult.OK) return 1;
       }
       try {
-        string dest = Invite.Install(www, exeLen);
+        string dest = Invite.Install(cfg, exeLen);
         // Each argument is quoted again, and setup exits without waiting for the copy.
         Process.Start(new ProcessStartInfo(dest, string.Join(" ", args.Select(Quote)))
           { WorkingDirectory = Path.GetDirectoryName(dest), UseShellExecute = false });
@@ -208,12 +208,12 @@ static class Program {
     }
     // A wbnext.ini next to an ordinary launcher points it at another server and game folder
     // (same schema as an invitation). Explicit arguments win.
-    www = Invite.Ini();
-    if (www != null) {
+    cfg = Invite.Ini();
+    if (cfg != null) {
       // Only an existing ini moves Dir to its own "dir" or a "game" folder beside the exe, and
       // SeedRoot to "client".
-      if (www.TryGetValue("url", out var wu) && wu.Length > 0) UpdateClient.Url = wu.TrimEnd('/') + "/";
-      UpdateClient.Dir = (www.TryGetValue("dir", out var wd) && wd.Length > 0) ? wd : Path.Combine(Path.GetDirectoryName(Invite.ExePath), "game");
+      if (cfg.TryGetValue("url", out var wu) && wu.Length > 0) UpdateClient.Url = wu.TrimEnd('/') + "/";
+      UpdateClient.Dir = (cfg.TryGetValue("dir", out var wd) && wd.Length > 0) ? wd : Path.Combine(Path.GetDirectoryName(Invite.ExePath), "game");
       UpdateClient.SeedRoot = Path.Combine(Path.GetDirectoryName(Invite.ExePath), "client");
     }
     // Runs after the ini, so these arguments override it; a later repeat of one wins.
