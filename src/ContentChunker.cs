@@ -13,7 +13,7 @@ using System.Text;
 // Content-defined chunking: chunk boundaries come from a gear rolling hash that is
 // reset at the start of each chunk. The gear table comes from SplitMix64(seed).
 internal static class ContentChunker {
-    private static ulong[] G;
+    private static ulong[] Gear;
     private static int Min, Max;
     private static ulong Mask;
     private static string Key;
@@ -25,13 +25,13 @@ internal static class ContentChunker {
         Mask = (((ulong)1 << bits) - 1) << (64 - bits);
         // Equal settings applied to equal content give equal chunk boundaries.
         Key = min + "/" + max + "/" + bits + "/" + seed;
-        G = new ulong[256];
+        Gear = new ulong[256];
         ulong x = seed;
         for (int i = 0; i < 256; i++) {
             x += 0x9E3779B97F4A7C15UL;
             ulong z = x; z = (z ^ (z >> 30)) * 0xBF58476D1CE4E5B9UL;
             z = (z ^ (z >> 27)) * 0x94D049BB133111EBUL;
-            G[i] = z ^ (z >> 31);
+            Gear[i] = z ^ (z >> 31);
         }
     }
     public static string Params { get { return Key; } }
@@ -63,7 +63,7 @@ internal static class ContentChunker {
                 // cut is found the chunk runs to rem, which at the file end may be shorter than
                 // Min.
                 int cut = rem; ulong h = 0; int s = lhs + Min;
-                for (; s < rem; s++) { h = (h << 1) + G[win[s]]; if ((h & Mask) == 0) { cut = s + 1; break; } }
+                for (; s < rem; s++) { h = (h << 1) + Gear[win[s]]; if ((h & Mask) == 0) { cut = s + 1; break; } }
                 int len = cut - lhs;
                 whole.TransformBlock(win, lhs, len, null, 0);
                 outp.Add(new Chunk { Hash = Hex(cs.ComputeHash(win, lhs, len)), Len = len, Off = left });
