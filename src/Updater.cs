@@ -283,14 +283,14 @@ class Updater
         // blocks that come from the network
         string downloadDir = Path.Combine(Meta, "dl");
         Directory.CreateDirectory(downloadDir);
-        var loc = new Dictionary<string, Chunk>();
+        var remote = new Dictionary<string, Chunk>();
         foreach (var f in need)
             foreach (var b in f.Blocks)
-                if (!src.ContainsKey(b.Hash) && !loc.ContainsKey(b.Hash) && !File.Exists(Path.Combine(downloadDir, b.Hash)))
-                    loc[b.Hash] = b;
-        long dlTotal = loc.Values.Sum(b => (long)b.GzLen);
+                if (!src.ContainsKey(b.Hash) && !remote.ContainsKey(b.Hash) && !File.Exists(Path.Combine(downloadDir, b.Hash)))
+                    remote[b.Hash] = b;
+        long dlTotal = remote.Values.Sum(b => (long)b.GzLen);
         long dlDone = 0;
-        Log("need " + need.Count + " files (" + string.Join(", ", need.Take(8).Select(f => f.Path)) + (need.Count > 8 ? ", ..." : "") + "); download " + loc.Count + " blocks, " + (dlTotal / 1e6).ToString("0.0") + " MB");
+        Log("need " + need.Count + " files (" + string.Join(", ", need.Take(8).Select(f => f.Path)) + (need.Count > 8 ? ", ..." : "") + "); download " + remote.Count + " blocks, " + (dlTotal / 1e6).ToString("0.0") + " MB");
 
         // disk space: worst case is everything new kept alongside the old files until the end
         long req = need.Sum(f => f.Size) + 512L * 1024 * 1024;
@@ -305,9 +305,9 @@ class Updater
         catch (ArgumentException) { }
 
         // download; 8 parallel connections
-        if (loc.Count > 0)
+        if (remote.Count > 0)
         {
-            var queue = new Queue<Chunk>(loc.Values.OrderByDescending(b => b.GzLen));
+            var queue = new Queue<Chunk>(remote.Values.OrderByDescending(b => b.GzLen));
             Exception dlErr = null;
             var stopwatch = Stopwatch.StartNew();
             ThreadStart DownloadLoop = delegate
