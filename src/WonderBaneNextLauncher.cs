@@ -54,7 +54,7 @@ internal class Ui : Form {
       else {
         bar.Style = ProgressBarStyle.Continuous;
         // Clamps to the bar's range: 1.2 gives 1000, and any negative value never reaches here.
-        bar.Value = Math.Max(0, Math.Min(1000, (int)(frac * 1000)));
+        bar.Value = Math.Max(0, Math.Min(bar.Maximum, (int)(frac * bar.Maximum)));
       }
     }));
   }
